@@ -433,7 +433,7 @@ namespace Garretor.Middleware.PLCWmx
             //遍历插入穿出Unit
             foreach (FieldInfo field in fields)
             {
-                PLC.UnitObj[UnitNum].set_Data(CellNum, Index, field.GetValue(ProductData).ToString());
+                PLC.UnitObj[UnitNum].set_Data(CellNum, Index, field.GetValue(ProductData)?.ToString() ?? String.Empty);
 
                 Index++;
             }
@@ -449,7 +449,7 @@ namespace Garretor.Middleware.PLCWmx
             //遍历插入穿出Unit
             foreach (FieldInfo field in fields)
             {
-                PLC.UnitObj[UnitNum].set_Data(CellNum, Index, field.GetValue(UnitData).ToString());
+                PLC.UnitObj[UnitNum].set_Data(CellNum, Index, field.GetValue(UnitData)?.ToString() ?? String.Empty);
 
                 Index++;
             }

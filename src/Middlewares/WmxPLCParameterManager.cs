@@ -196,7 +196,7 @@ namespace Garretor.Middleware.PLCWmx
             {
                 int DataIndex = IJobInfoSequential[Name];
 
-                _panel.set_Data(_cellNum, DataIndex, ParameterValue.ToString());
+                _panel.set_Data(_cellNum, DataIndex, ParameterValue?.ToString() ?? String.Empty);
             }
             else
             {
@@ -213,7 +213,7 @@ namespace Garretor.Middleware.PLCWmx
             {
                 int DataIndex = IObjectSequential[Name];
 
-                _panel.set_Data(_cellNum, DataIndex, ParameterValue.ToString());
+                _panel.set_Data(_cellNum, DataIndex, ParameterValue?.ToString() ?? String.Empty);
             }
             else
             {

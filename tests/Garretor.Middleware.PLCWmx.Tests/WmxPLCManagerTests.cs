@@ -189,6 +189,9 @@ namespace Garretor.Middleware.PLCWmx.Tests
 
             Assert.Equal("J-01", PLC.UnitObj[0].get_Data(1, 0));
             Assert.Equal(job, manager.GetUnitJobInfo<JobData>(0, 1));
+
+            manager.SetUnitJobInfo(0, 0, new JobData { Count = 8 });
+            Assert.Equal(("", 8), (manager.GetUnitJobInfo<JobData>(0, 0).JobId, manager.GetUnitJobInfo<JobData>(0, 0).Count));
         }
 
         [Fact]
@@ -204,6 +207,9 @@ namespace Garretor.Middleware.PLCWmx.Tests
             Assert.Equal("R7", PLC.UnitObj[1].get_Data(0, 100));
             Assert.Equal(cell, manager.GetUnitObject<CellData>(1, 0));
             Assert.Equal(job, manager.GetUnitJobInfo<JobData>(1, 0));
+
+            manager.SetUnitObject(1, 0, new CellData { Cycles = 9 });
+            Assert.Equal(new CellData { Recipe = "", Cycles = 9 }, manager.GetUnitObject<CellData>(1, 0));
         }
 
         [Fact]
@@ -234,6 +240,11 @@ namespace Garretor.Middleware.PLCWmx.Tests
             Assert.Equal(11, manager.GetUnitJobInfo<JobData>(0, 0).Count);
             Assert.Equal((short)80, manager.UnitCell<CellData>(0, 0).Getter<short>("TEMPERATURE"));
             Assert.Equal("R1", manager.GetUnitObject<CellData>(0, 0).Recipe);
+
+            manager.UnitCell<JobData>(0, 0).Setter<string>("JobId", null).Setter("Count", 12);
+            manager.UnitCell<CellData>(0, 0).Setter<string>("Recipe", null).Setter("Cycles", 13u);
+            Assert.Equal(("", 12), (manager.GetUnitJobInfo<JobData>(0, 0).JobId, manager.GetUnitJobInfo<JobData>(0, 0).Count));
+            Assert.Equal(new CellData { Recipe = "", Temperature = 80, Cycles = 13 }, manager.GetUnitObject<CellData>(0, 0));
         }
 
         [Fact]

@@ -191,7 +191,7 @@ namespace Garretor.Middleware.PLCWmx.Tests
             Assert.Equal(job, manager.GetUnitJobInfo<JobData>(0, 1));
 
             manager.SetUnitJobInfo(0, 0, new JobData { Count = 8 });
-            Assert.Equal(("", 8), (manager.GetUnitJobInfo<JobData>(0, 0).JobId, manager.GetUnitJobInfo<JobData>(0, 0).Count));
+            Assert.Equal(new JobData { JobId = "", Count = 8 }, manager.GetUnitJobInfo<JobData>(0, 0));
         }
 
         [Fact]
@@ -243,7 +243,8 @@ namespace Garretor.Middleware.PLCWmx.Tests
 
             manager.UnitCell<JobData>(0, 0).Setter<string>("JobId", null).Setter("Count", 12);
             manager.UnitCell<CellData>(0, 0).Setter<string>("Recipe", null).Setter("Cycles", 13u);
-            Assert.Equal(("", 12), (manager.GetUnitJobInfo<JobData>(0, 0).JobId, manager.GetUnitJobInfo<JobData>(0, 0).Count));
+            var jobRead = manager.GetUnitJobInfo<JobData>(0, 0);
+            Assert.Equal(("", 12), (jobRead.JobId, jobRead.Count));
             Assert.Equal(new CellData { Recipe = "", Temperature = 80, Cycles = 13 }, manager.GetUnitObject<CellData>(0, 0));
         }
 

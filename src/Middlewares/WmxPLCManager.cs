@@ -108,7 +108,7 @@ namespace Garretor.Middleware.PLCWmx
         /// <param name="LoginName">用户名</param>
         private void PLC_UserChageOut(Module1._User User, Module1.UserChageMode Mode, string LoginName)
         {
-            this.CurrentUserInfo.Auto = Mode == Module1.UserChageMode.Auto ? true : false;
+            this.CurrentUserInfo.Auto = Mode == Module1.UserChageMode.Auto;
             this.CurrentUserInfo.IsLogin = false;
             this.CurrentUserInfo.UserName = LoginName;
             this.CurrentUserInfo.Role = User.ToString();
@@ -127,7 +127,7 @@ namespace Garretor.Middleware.PLCWmx
         /// <param name="LoginName">用户名</param>
         private void PLC_UserChageIn(Module1._User User, Module1.UserChageMode Mode, string LoginName)
         {
-            this.CurrentUserInfo.Auto = Mode == Module1.UserChageMode.Auto ? true : false;
+            this.CurrentUserInfo.Auto = Mode == Module1.UserChageMode.Auto;
             this.CurrentUserInfo.IsLogin = true;
             this.CurrentUserInfo.UserName = LoginName;
             this.CurrentUserInfo.Role = User.ToString();
@@ -157,11 +157,10 @@ namespace Garretor.Middleware.PLCWmx
                 Reserve1 = e.ADDR.ToString(),
                 Happen = e.State == 1
             };
-            EQPAlarmInfo eqPAlarmInfo = info;
 
             Task.Run(() =>
             {
-                OnEQPAlarmHappened?.Invoke(this, eqPAlarmInfo);
+                OnEQPAlarmHappened?.Invoke(this, info);
             });
         }
         #endregion
@@ -294,7 +293,7 @@ namespace Garretor.Middleware.PLCWmx
                         {
                             if(EQPOperationMode != null)
                             {
-                                bool? isAuto = OperationMode();
+                                bool isAuto = OperationMode();
                                 if (EQPOperationMode.Value != isAuto)
                                 {
                                     EQPOperationMode = isAuto;
@@ -337,8 +336,7 @@ namespace Garretor.Middleware.PLCWmx
 
         public TObject GetUnitJobInfo<TObject>(int UnitNum, int CellNum) where TObject : struct, IJobInfo
         {
-            var data = new TObject();
-            object boxedData = data;
+            object boxedData = new TObject();
 
             try
             {
@@ -368,8 +366,7 @@ namespace Garretor.Middleware.PLCWmx
 
         public TObject GetUnitObject<TObject>(int UnitNum, int CellNum) where TObject : struct
         {
-            var data = new TObject();
-            object boxedData = data;
+            object boxedData = new TObject();
 
             try
             {
@@ -422,9 +419,6 @@ namespace Garretor.Middleware.PLCWmx
 
         public void SetUnitJobInfo<TObject>(int UnitNum, int CellNum, TObject ProductData) where TObject : struct, IJobInfo
         {
-            //获取要赋值给PLC寄存器的Production
-            PropertyInfo[] properties = typeof(TObject).GetProperties();
-
             //获取PLC寄存器的插入穿出Unit
             FieldInfo[] fields = typeof(TObject).GetFields();
 

@@ -22,12 +22,12 @@ namespace Garretor.Middleware.PLCWmx
         /// <summary>
         /// $Unit.Data(Cell, No)型数据起始索引
         /// </summary>
-        const int Data1_StartIndex = 0;
+        internal const int Data1_StartIndex = 0;
 
         /// <summary>
         /// $Unit.UnitD(No)类数据起始索引，基类字段不统计
         /// </summary>
-        const int Data2_StartIndex = 100;
+        internal const int Data2_StartIndex = 100;
 
         /// <summary>
         /// EQP运行模式：关闭时为手动，开启时未自动；空值就未变化；主要是为了界面相关个数统计
@@ -343,7 +343,7 @@ namespace Garretor.Middleware.PLCWmx
                 //获取成员变量数组
                 FieldInfo[] fields = typeof(TObject).GetFields();
 
-                int Index = 0;
+                int Index = Data1_StartIndex;
 
                 //遍历成员变量数组，赋值到相应的数据值
                 foreach (FieldInfo field in fields)
@@ -422,7 +422,7 @@ namespace Garretor.Middleware.PLCWmx
             //获取PLC寄存器的插入穿出Unit
             FieldInfo[] fields = typeof(TObject).GetFields();
 
-            int Index = 0;
+            int Index = Data1_StartIndex;
 
             //遍历插入穿出Unit
             foreach (FieldInfo field in fields)

@@ -48,7 +48,7 @@ namespace Garretor.Middleware.PLCWmx
             //获取成员变量数组
             FieldInfo[] fields = typeof(TObject).GetFields();
 
-            int SequenceNo = 0;
+            int SequenceNo = WmxPLCManager.Data1_StartIndex;
 
             //遍历成员变量数组，建立名称到序号的映射
             foreach (FieldInfo field in fields)
@@ -64,7 +64,7 @@ namespace Garretor.Middleware.PLCWmx
             //获取成员变量数组
             FieldInfo[] fields = typeof(TObject).GetFields();
 
-            int SequenceNo = 100;
+            int SequenceNo = WmxPLCManager.Data2_StartIndex;
 
             //遍历成员变量数组，建立名称到序号的映射
             foreach (FieldInfo field in fields)

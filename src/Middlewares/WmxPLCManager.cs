@@ -87,7 +87,7 @@ namespace Garretor.Middleware.PLCWmx
         /// <param name="Num">当前Event的Unit号</param>
         /// <param name="No">Cell编号</param>
         /// <param name="ExData">Extra数据</param>
-        private void WmxPLCManager_Change(object sender, UnitObject.EventType Type, int Num, int No, string[] ExData)
+        private void UnitObj_Change(object sender, UnitObject.EventType Type, int Num, int No, string[] ExData)
         {
             EQPProductInfo productInfo = new()
             {
@@ -277,7 +277,7 @@ namespace Garretor.Middleware.PLCWmx
                     if (PLC.UnitObj[i] != null)
                     {
                         //订阅改变事件
-                        PLC.UnitObj[i].Change += this.WmxPLCManager_Change;
+                        PLC.UnitObj[i].Change += this.UnitObj_Change;
 
                         Debug.WriteLine($"第{i + 1}个Unit订阅Change事件！");
                     }

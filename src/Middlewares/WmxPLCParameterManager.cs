@@ -16,9 +16,9 @@ namespace Garretor.Middleware.PLCWmx
         private readonly int _cellNum;
 
         // 字段名称（大写）到数据序号的映射
-        private static readonly Dictionary<string, int> IJobInfoSequential = new Dictionary<string, int>();
+        private static readonly Dictionary<string, int> JobInfoSequential = new Dictionary<string, int>();
 
-        private static readonly Dictionary<string, int> IObjectSequential = new Dictionary<string, int>();
+        private static readonly Dictionary<string, int> UnitObjectSequential = new Dictionary<string, int>();
 
         public WmxPLCParameterManager(UnitObject panel, int cellNum)
         {
@@ -29,14 +29,14 @@ namespace Garretor.Middleware.PLCWmx
             Type jobInfoType = typeof(TObject).GetInterface(typeof(IJobInfo).Name);
             if (jobInfoType != null)
             {
-                if (IJobInfoSequential.Count <= 0)
+                if (JobInfoSequential.Count <= 0)
                 {
                     JobInfoInit();
                 }
             }
             else    //否则，用100开始的序列号，int进行索引
             {
-                if (IObjectSequential.Count <= 0)
+                if (UnitObjectSequential.Count <= 0)
                 {
                     ObjectInfoInit();
                 }
@@ -53,7 +53,7 @@ namespace Garretor.Middleware.PLCWmx
             //遍历成员变量数组，建立名称到序号的映射
             foreach (FieldInfo field in fields)
             {
-                IJobInfoSequential.Add(field.Name.ToUpper(), SequenceNo);
+                JobInfoSequential.Add(field.Name.ToUpper(), SequenceNo);
 
                 SequenceNo++;
             }
@@ -69,7 +69,7 @@ namespace Garretor.Middleware.PLCWmx
             //遍历成员变量数组，建立名称到序号的映射
             foreach (FieldInfo field in fields)
             {
-                IObjectSequential.Add(field.Name.ToUpper(), SequenceNo);
+                UnitObjectSequential.Add(field.Name.ToUpper(), SequenceNo);
 
                 SequenceNo++;
             }
@@ -138,9 +138,9 @@ namespace Garretor.Middleware.PLCWmx
         {
             string Name = ParameterName.ToUpper();
 
-            if (IJobInfoSequential.ContainsKey(Name))
+            if (JobInfoSequential.ContainsKey(Name))
             {
-                int DataIndex = IJobInfoSequential[Name];
+                int DataIndex = JobInfoSequential[Name];
 
                 object DataValue = StringToObject(_panel.get_Data(_cellNum, DataIndex), typeof(TValue).Name);
 
@@ -165,9 +165,9 @@ namespace Garretor.Middleware.PLCWmx
         {
             string Name = ParameterName.ToUpper();
 
-            if (IObjectSequential.ContainsKey(Name))
+            if (UnitObjectSequential.ContainsKey(Name))
             {
-                int DataIndex = IObjectSequential[Name];
+                int DataIndex = UnitObjectSequential[Name];
 
                 object DataValue = StringToObject(_panel.get_Data(_cellNum, DataIndex), typeof(TValue).Name);
 
@@ -192,9 +192,9 @@ namespace Garretor.Middleware.PLCWmx
         {
             string Name = ParameterName.ToUpper();
 
-            if (IJobInfoSequential.ContainsKey(Name))
+            if (JobInfoSequential.ContainsKey(Name))
             {
-                int DataIndex = IJobInfoSequential[Name];
+                int DataIndex = JobInfoSequential[Name];
 
                 _panel.set_Data(_cellNum, DataIndex, ParameterValue?.ToString() ?? String.Empty);
             }
@@ -209,9 +209,9 @@ namespace Garretor.Middleware.PLCWmx
         {
             string Name = ParameterName.ToUpper();
 
-            if (IObjectSequential.ContainsKey(Name))
+            if (UnitObjectSequential.ContainsKey(Name))
             {
-                int DataIndex = IObjectSequential[Name];
+                int DataIndex = UnitObjectSequential[Name];
 
                 _panel.set_Data(_cellNum, DataIndex, ParameterValue?.ToString() ?? String.Empty);
             }
